@@ -385,7 +385,8 @@ public class PackageManager : MonoBehaviour {
 	  // If it is a raw package, just delete the video,
 	  // otherwise delete all assetBundles
 	  if( isRaw ){
-	    string video = (string) N["video"];
+	    // Until the download ends, package.json holds the video's URL
+	    string video = ((string) N["video"]).Split('/').Last();
 	    DeleteFile(video);
 
 	  }else{
@@ -658,6 +659,8 @@ public class PackageManager : MonoBehaviour {
   IEnumerator DownloadAssetBundle( string baseURL, string bundleName, int size=0){
     string _url = baseURL + AssetBundles.Utility.GetPlatformName() + "/" + bundleName;
 	  yield return StartCoroutine(Download( _url, bundleName, pkgName, false, null, size));
+	  if( downloadError != null )
+	    yield break;
 	  yield return StartCoroutine(
 	    Download( _url + ".manifest", bundleName + ".manifest", pkgName )
 	  );
@@ -767,6 +770,8 @@ public class PackageManager : MonoBehaviour {
               downloadError = req.Exception != null? req.Exception.Message : "No Exception";
             }else if( req.State == BestHTTP.HTTPRequestStates.ConnectionTimedOut ){
               downloadError = "Connection Timed Out" ;
+            }else if( !resp.IsSuccess ){
+              downloadError = resp.Message;
             }
             if( downloadError != null ){
               Debug.Log( "Error downloading " + _fileName +": "+ downloadError );

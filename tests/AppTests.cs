@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -16,7 +17,6 @@ public class AppTests : IDisposable
 	int m_Port;
 
 	string Site { get { return Path.Combine(m_Dir, "site"); } }
-	string Data { get { return Path.Combine(m_Dir, "data", "vrplayer"); } }
 
 	public AppTests()
 	{
@@ -38,6 +38,14 @@ public class AppTests : IDisposable
 				""");
 		foreach (string name in new string[] { "pics/r1.jpg", "pics/b1.jpg", "pics/c1.jpg", "subs/r1.srt" }) Write(name, name);
 		Write("videos/r1.mp4", new string('v', 3200000));
+		string platform = "b1/" + AssetBundles.Utility.GetPlatformName() + "/";
+		Write("b1/package.json", """
+			{"size": 1500, "assetBundles": ["scenes"], "sizes": {"scenes": 1000, "b1.mp4": 500}, "videos": ["b1.mp4"],
+			 "scenesBundle": "scenes", "firstScene": "b1Scene"}
+			""");
+		foreach (string name in new string[] { "Linux", "Linux.manifest", "scenes.manifest" }) Write(platform + name, name);
+		Write(platform + "scenes", new string('s', 1000));
+		Write("b1/videos/b1.mp4", new string('b', 500));
 	}
 
 	public void Dispose() { Directory.Delete(m_Dir, true); }
@@ -73,6 +81,8 @@ public class AppTests : IDisposable
 		}
 	}
 
+	string Data(string name) { return Path.Combine(m_Dir, "data", "vrplayer", name); }
+
 	static int Count(string text, string pattern) { return Regex.Matches(text, Regex.Escape(pattern)).Count; }
 
 	[Fact]
@@ -88,5 +98,88 @@ public class AppTests : IDisposable
 			Assert.Equal(2, Count(output, "Play sprite"));
 			Assert.DoesNotContain("Outside", output);
 		}
+	}
+
+	[Fact]
+	public void DetailOfAContentNotDownloaded()
+	{
+		string output = Run("wait\nDetail r1\nitem 2\n");
+		Assert.Contains("DetailTitle \"Raw en\"\n  DetailSubtitle \"Plain\"\n  DetailText \"About r1\"\n  DetailInfoText \"Download 3 Mb\"", output);
+		Assert.Contains("DetailImage texture=b1.jpg", output);
+		Assert.Equal(2, Count(output, "DetailDownload"));
+		Assert.DoesNotContain("DetailPlay", output);
+		Assert.DoesNotContain("deletePackage", output);
+	}
+
+	[Fact]
+	public void DownloadAPlainVideo()
+	{
+		string output = Run("wait\nDetail r1\nDownloadPackage\nMenuScreen\nwait\n");
+		Assert.EndsWith("DetailInfoText \"Start experience\"\n  DetailPlay sprite= fill=1\n  deletePackage sprite= fill=1\n"
+			+ "    DeleteText \"Delete content\"\n    DeleteSizeTx \"(3 Mb)\"\n", output);
+		Assert.Equal(3200000, new FileInfo(Data("r1.mp4")).Length);
+		Assert.Equal("subs/r1.srt", File.ReadAllText(Data("r1/r1.srt")));
+		Assert.Contains("\"video\":\"r1.mp4\",\"subs\":\"r1.srt\",\"subscolor\":\"#fff\",\"completed\":true", File.ReadAllText(Data("r1/package.json")));
+	}
+
+	[Fact]
+	public void DownloadAnAssetBundlePackage()
+	{
+		string output = Run("wait\nDetail b1\nDownloadPackage\nwait\n");
+		Assert.EndsWith("DeleteSizeTx \"(2 Mb)\"\n", output);
+		foreach (string name in new string[] { "Linux", "Linux.manifest", "scenes", "scenes.manifest" })
+			Assert.True(File.Exists(Data("b1/" + name)), name);
+		Assert.Equal(500, new FileInfo(Data("b1.mp4")).Length);
+		Assert.Contains("\"completed\":true", File.ReadAllText(Data("b1/package.json")));
+	}
+
+	[Fact]
+	public void AFailedDownloadRemovesItsFiles()
+	{
+		File.Delete(Path.Combine(Site, "subs/r1.srt"));
+		File.Delete(Path.Combine(Site, "b1", AssetBundles.Utility.GetPlatformName(), "scenes"));
+		string output = Run("wait\nDetail r1\nDownloadPackage\nwait\nAccept\nDetail b1\nDownloadPackage\nwait\n");
+		Assert.Equal(2, Count(output, "[Download] An error occurred while downloading the content. [Accept]"));
+		Assert.EndsWith("DetailDownload sprite= fill=1\n", output);
+		Assert.Equal(new string[] { Data("PlayerPrefs.json"), Data("ui") }, Directory.GetFileSystemEntries(Data("")).OrderBy(n => n));
+	}
+
+	[Fact]
+	public void CancelADownloadThenDownloadAgain()
+	{
+		string output = Run("wait\nDetail r1\nDownloadPackage\nCancelPackageDownload\nYes\nwait\n");
+		Assert.Contains("[Cancel] Do you want to cancel this download? [Yes/No]", output);
+		Assert.EndsWith("DetailDownload sprite= fill=1\n", output);
+		Assert.False(File.Exists(Data("r1.mp4")));
+		Assert.False(Directory.Exists(Data("r1")));
+		Run("wait\nDetail r1\nDownloadPackage\nwait\n");
+		Assert.Equal(3200000, new FileInfo(Data("r1.mp4")).Length);
+	}
+
+	[Fact]
+	public void DeleteAContent()
+	{
+		string output = Run("wait\nDetail r1\nDownloadPackage\nwait\nDeletePackage\nNo\nDeletePackage\nYes\n");
+		Assert.Contains("[Delete content] Do you want to delete this content?  Raw en Plain [Yes/No]", output);
+		Assert.Equal(4, Count(output, "DetailPlay"));
+		Assert.EndsWith("DetailDownload sprite= fill=1\n", output);
+		Assert.False(File.Exists(Data("r1.mp4")));
+		Assert.False(Directory.Exists(Data("r1")));
+	}
+
+	[Fact]
+	public void DownloadAsksOnMobileDataAndAlertsWithNoConnection()
+	{
+		string config = Path.Combine(Site, "en/dev-config.js2");
+		File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:" + m_Port + "/subs/r1.srt", ""));
+		string output = Run("wait\nDetail r1\nDownloadPackage\nNo\nwait\n", mobile: true);
+		Assert.Contains("[Download] You are not connected to a Wi-Fi network. Do you want to download this content? [Yes/No]", output);
+		Assert.False(File.Exists(Data("r1.mp4")));
+		Run("wait\nDetail r1\nDownloadPackage\nYes\nwait\n", mobile: true);
+		Assert.Equal(3200000, new FileInfo(Data("r1.mp4")).Length);
+		Assert.Equal(new string[] { Data("r1/package.json") }, Directory.GetFiles(Data("r1")));
+		output = Run("wait\nDetail b1\nDownloadPackage\nAccept\nwait\n", online: false);
+		Assert.Contains("[Connection] You need a connection to download this content. [Accept]", output);
+		Assert.False(Directory.Exists(Data("b1")));
 	}
 }
