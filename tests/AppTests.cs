@@ -5,7 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -181,5 +183,60 @@ public class AppTests : IDisposable
 		output = Run("wait\nDetail b1\nDownloadPackage\nAccept\nwait\n", online: false);
 		Assert.Contains("[Connection] You need a connection to download this content. [Accept]", output);
 		Assert.False(Directory.Exists(Data("b1")));
+	}
+
+	[Fact]
+	public void PlayAPlainVideoAndComeBack()
+	{
+		string output = Run("wait\nDetail r1\nDownloadPackage\nwait\nVRModeScreen\nSetPhoneMode\nwait\nCancel\nwait\n");
+		Assert.Contains("04_Mode\n  MobileModeTx \"Phone\"\n== menu\nApp\n00_Loading\n", output);
+		Assert.Contains("Playing " + Data("r1.mp4") + " (3200000 bytes)\n== rawPlayer\n", output);
+		Assert.Matches("== rawPlayer\n(.*\n){3}== menu\nApp\n03_Detail\n  DetailImage texture=r1.jpg", output);
+	}
+
+	[Fact]
+	public void PlayAnAssetBundlePackage()
+	{
+		string output = Run("wait\nDetail b1\nDownloadPackage\nwait\nSetVRMode\nwait\n");
+		Assert.EndsWith("== b1Scene (VR)\n", output);
+	}
+}
+
+// Behaviours run by the engine's frames.
+public class BehaviourTests
+{
+	[Fact]
+	public void RotatorTurnsAtSpeedTimes30DegreesASecond()
+	{
+		GameObject spinner = new GameObject("Spinner");
+		Rotator rotator = (Rotator)spinner.AddComponent(typeof(Rotator));
+		rotator.speed = 2;
+		float seconds = 0;
+		for (int i = 0; i < 5; i++) {
+			Thread.Sleep(10);
+			Engine.Frame();
+			seconds += Time.deltaTime;
+		}
+		Assert.Equal(-60 * seconds, spinner.transform.eulerAngles.z, 2);
+		rotator.clockwise = false;
+		Engine.Frame();
+		Assert.Equal(60 * (Time.deltaTime - seconds), spinner.transform.eulerAngles.z, 2);
+	}
+
+	[Fact]
+	public void FlasherPulsesTheAlphaBetweenMinAndMax()
+	{
+		GameObject pointer = new GameObject("Pointer");
+		Renderer renderer = (Renderer)pointer.AddComponent(typeof(Renderer));
+		pointer.AddComponent(typeof(Flasher));
+		float[] alphas = new float[60];
+		for (int i = 0; i < alphas.Length; i++) {
+			Thread.Sleep(5);
+			Engine.Frame();
+			alphas[i] = renderer.material.color.a;
+		}
+		Assert.True(alphas[0] < 1);
+		Assert.All(alphas, a => Assert.InRange(a, 0.3f, 1f));
+		Assert.Contains(1f, alphas.Skip(Array.IndexOf(alphas, 0.3f)));
 	}
 }
