@@ -75,6 +75,7 @@ public class AppTexts : MonoBehaviour
 
     public void SetAppLang(string lang)
     {
+        SetLang(lang);
     }
 
 	public void UpdateButtons()

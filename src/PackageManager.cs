@@ -137,7 +137,7 @@ public class PackageManager : MonoBehaviour {
 			
 			// If is the first load, add package to the packages dictionary
 			if(firstLoad)
-				packages.Add( (string) info["id"], info );
+				packages[ (string) info["id"] ] = info;
 			
 			// **** Download image
 			Debug.Log(info.ToString());

@@ -200,6 +200,36 @@ public class AppTests : IDisposable
 		string output = Run("wait\nDetail b1\nDownloadPackage\nwait\nSetVRMode\nwait\n");
 		Assert.EndsWith("== b1Scene (VR)\n", output);
 	}
+
+	[Fact]
+	public void TheDeviceLanguageFirstThenTheSavedOne()
+	{
+		Assert.Contains("Title \"Raw es\"", Run("wait\n", lang: "fr_FR.UTF-8"));
+		Assert.Contains("ItemText \"PRÓXIMAMENTE\"", Run("wait\nSetAppLang pt\n"));
+		Assert.Contains("ItemText \"EM BREVE\"", Run("wait\n"));
+		File.Delete(Data("PlayerPrefs.json"));
+		Assert.Contains("Title \"Raw en\"", Run("wait\n"));
+	}
+
+	[Fact]
+	public void SettingsScreenAndBackToTheMenu()
+	{
+		string output = Run("wait\nConfigScreen\nCloseConfigScreen\nConfigScreen\nMenuScreen\n", lang: "pt_BR.UTF-8");
+		Assert.Equal(2, Count(output, "00_Config\n  tx_select_lang \"Selecione um idioma\"\n  btn_es sprite=lang fill=1\n"
+			+ "  btn_en sprite=lang fill=1\n  btn_pt sprite=selected fill=1\n== menu\nApp\n02_Index\n"));
+	}
+
+	[Fact]
+	public void SelectLanguageRebuildsTheList()
+	{
+		string output = Run("wait\nSelectLanguage es\nwait\n");
+		Assert.Contains("Title \"Raw es\"", output.Substring(output.LastIndexOf("02_Index")));
+		output = Run("wait\nSelectLanguage pt\nwait\n", online: false);
+		string list = output.Substring(output.LastIndexOf("02_Index"));
+		Assert.Contains("Title \"Raw es\"", list);
+		Assert.Contains("ItemText \"EM BREVE\"", list);
+		Assert.Equal("{\"lang\":\"pt\"}", File.ReadAllText(Data("PlayerPrefs.json")));
+	}
 }
 
 // Behaviours run by the engine's frames.
@@ -238,5 +268,14 @@ public class BehaviourTests
 		Assert.True(alphas[0] < 1);
 		Assert.All(alphas, a => Assert.InRange(a, 0.3f, 1f));
 		Assert.Contains(1f, alphas.Skip(Array.IndexOf(alphas, 0.3f)));
+	}
+
+	[Fact]
+	public void AKeyWithNoTextShowsInBrackets()
+	{
+		Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;
+		AppTexts.SetLang("en");
+		Assert.Equal("Yes", AppTexts.GetText("Si"));
+		Assert.Equal("[Nada]", AppTexts.GetText("Nada"));
 	}
 }
