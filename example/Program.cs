@@ -37,7 +37,10 @@ public static class Program
 			string line;
 			if (!waiting && lines.TryTake(out line)) {
 				if (line == "wait") waiting = true;
-				else changed = Command(line);
+				else {
+					Command(line);
+					changed = true;
+				}
 			}
 			// Print what a person sees each time the app settles.
 			if (!Engine.Busy) {
@@ -53,7 +56,7 @@ public static class Program
 	}
 
 	// Answers a dialog, taps a list item, presses the back key or calls a behaviour's method.
-	static bool Command(string line)
+	static void Command(string line)
 	{
 		string[] words = line.Split(' ', 2);
 		try {
@@ -70,7 +73,7 @@ public static class Program
 					MethodInfo m = b.GetType().GetMethod(words[0]);
 					if (m != null) {
 						m.Invoke(b, words.Length > 1 ? new object[] { words[1] } : null);
-						return true;
+						return;
 					}
 				}
 				Console.WriteLine("Unknown command: " + line);
@@ -78,7 +81,6 @@ public static class Program
 		} catch (Exception e) {
 			Debug.Log(e);
 		}
-		return true;
 	}
 
 	static void Show()

@@ -40,13 +40,13 @@ public class AppTests : IDisposable
 				""");
 		foreach (string name in new string[] { "pics/r1.jpg", "pics/b1.jpg", "pics/c1.jpg", "subs/r1.srt" }) Write(name, name);
 		Write("videos/r1.mp4", new string('v', 3200000));
-		string platform = "b1/" + AssetBundles.Utility.GetPlatformName() + "/";
+		string platform = AssetBundles.Utility.GetPlatformName();
 		Write("b1/package.json", """
 			{"size": 1500, "assetBundles": ["scenes"], "sizes": {"scenes": 1000, "b1.mp4": 500}, "videos": ["b1.mp4"],
 			 "scenesBundle": "scenes", "firstScene": "b1Scene"}
 			""");
-		foreach (string name in new string[] { "Linux", "Linux.manifest", "scenes.manifest" }) Write(platform + name, name);
-		Write(platform + "scenes", new string('s', 1000));
+		foreach (string name in new string[] { platform, platform + ".manifest", "scenes.manifest" }) Write("b1/" + platform + "/" + name, name);
+		Write("b1/" + platform + "/scenes", new string('s', 1000));
 		Write("b1/videos/b1.mp4", new string('b', 500));
 	}
 
@@ -129,7 +129,8 @@ public class AppTests : IDisposable
 	{
 		string output = Run("wait\nDetail b1\nDownloadPackage\nwait\n");
 		Assert.EndsWith("DeleteSizeTx \"(2 Mb)\"\n", output);
-		foreach (string name in new string[] { "Linux", "Linux.manifest", "scenes", "scenes.manifest" })
+		string platform = AssetBundles.Utility.GetPlatformName();
+		foreach (string name in new string[] { platform, platform + ".manifest", "scenes", "scenes.manifest" })
 			Assert.True(File.Exists(Data("b1/" + name)), name);
 		Assert.Equal(500, new FileInfo(Data("b1.mp4")).Length);
 		Assert.Contains("\"completed\":true", File.ReadAllText(Data("b1/package.json")));
