@@ -116,7 +116,7 @@ public class AppTests : IDisposable
 	[Fact]
 	public void DownloadAPlainVideo()
 	{
-		string output = Run("wait\nDetail r1\nDownloadPackage\nMenuScreen\nwait\n");
+		string output = Run("wait\nDetail r1\nDownloadPackage\nwait\n");
 		Assert.EndsWith("DetailInfoText \"Start experience\"\n  DetailPlay sprite= fill=1\n  deletePackage sprite= fill=1\n"
 			+ "    DeleteText \"Delete content\"\n    DeleteSizeTx \"(3 Mb)\"\n", output);
 		Assert.Equal(3200000, new FileInfo(Data("r1.mp4")).Length);
