@@ -842,8 +842,7 @@ public class PackageManager : MonoBehaviour {
   bool HasConnection(){
   	try {
       Network.connectionTesterIP = testURL;
-      Network.TestConnection();
-      return true;
+      return Network.TestConnection() != ConnectionTesterStatus.Error;
     }
     catch(UnityException) {
       return false;

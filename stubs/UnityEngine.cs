@@ -438,18 +438,21 @@ namespace UnityEngine
 		public UnityException(string message) : base(message) { }
 	}
 
+	public enum ConnectionTesterStatus { Error, PublicIPIsConnectable }
+
 	public static class Network
 	{
 		public static string connectionTesterIP;
 
-		// Throws when the tester's address (a URL) can't be reached.
-		public static void TestConnection()
+		// Error when the tester's address (a URL) can't be reached.
+		public static ConnectionTesterStatus TestConnection()
 		{
 			try {
 				Uri uri = new Uri(connectionTesterIP);
 				new System.Net.Sockets.TcpClient(uri.Host, uri.Port).Dispose();
-			} catch (Exception e) {
-				throw new UnityException(e.Message);
+				return ConnectionTesterStatus.PublicIPIsConnectable;
+			} catch (Exception) {
+				return ConnectionTesterStatus.Error;
 			}
 		}
 	}
