@@ -433,10 +433,7 @@ namespace UnityEngine
 		public static float Clamp(float value, float min, float max) { return Math.Max(min, Math.Min(max, value)); }
 	}
 
-	public class UnityException : Exception
-	{
-		public UnityException(string message) : base(message) { }
-	}
+	public class UnityException : Exception { }
 
 	public enum ConnectionTesterStatus { Error, PublicIPIsConnectable }
 
