@@ -94,7 +94,7 @@ public class AppTexts : MonoBehaviour
 	public static bool IsLangSet()
 	{
 		if (lang == string.Empty) {
-			string l = (string)PlayerPrefs.GetString("lang");
+			string l = PlayerPrefs.GetString("lang");
 			// GetString returns "" when no language was saved.
 			if (l == string.Empty) return false;
 			SetLang(l);

@@ -129,7 +129,7 @@ public class PackageManager : MonoBehaviour {
 			
 		/* BEGIN CYCLE */
 		for(int i = 0; i < config["contents"].Count;i ++){
-			info = config["contents"][i] as JSONNode;
+			info = config["contents"][i];
 			if( !IsInsideFolder(Application.persistentDataPath, GetBasePath((string) info["id"])) ){
 				Debug.Log("Skipping package with invalid id: " + (string) info["id"]);
 				continue;
@@ -142,8 +142,6 @@ public class PackageManager : MonoBehaviour {
 			// **** Download image
 			Debug.Log(info.ToString());
 			GameObject item = Instantiate(listItem) as GameObject;
-			string _path = GetBasePath("ui")+ (string) info["id"] + ".jpg";
-			
 			if(HasConnection() && firstLoad){
 				yield return StartCoroutine(
 					Download((string) info["picture"], (string) info["id"] + ".jpg", "ui", true)
@@ -254,7 +252,6 @@ public class PackageManager : MonoBehaviour {
 		}
 		
 		// ** Get the image
-		string _path = GetBasePath("ui") + (string) info["id"] + ".jpg";
 		WWW www = new WWW("file:///" + GetBasePath("ui")+ (string) info["id"] + ".jpg");
 		while(!www.isDone)
 			new WaitForSeconds(0.05f);
@@ -476,7 +473,6 @@ public class PackageManager : MonoBehaviour {
       }
     }else{
 			// **** BASE PATH
-			string basePath = GetBasePath(pkgName);
 			yield return StartCoroutine(Download(baseURL + "package.json", "package.json", pkgName));
 			if(downloadError != null){
 			  ShowDownloadError();
@@ -641,9 +637,7 @@ public class PackageManager : MonoBehaviour {
 	}
 	
 	JSONNode ReadPackageDef(string pkgName){
-	  JSONNode json;
-    json = ReadDef( GetBasePath(pkgName) + "package.json" );
-    return json;
+    return ReadDef( GetBasePath(pkgName) + "package.json" );
   }
 
   string GetBasePath(string pkgName){
@@ -676,9 +670,7 @@ public class PackageManager : MonoBehaviour {
 		while( !www.isDone )
  			yield return new WaitForSeconds(0.05f);
 
-	  var assetBundle = www.assetBundle;
-
-	  yield return assetBundle;
+	  yield return www.assetBundle;
 	}
 	
 	void UnloadAssetBundles(){
@@ -809,7 +801,7 @@ public class PackageManager : MonoBehaviour {
 	  if( ! downloaded ){
       yield return new WaitForEndOfFrame();
       int current = bytesDownloaded + currentBytes;
-      float pc = (float)current / (float)totalBytes;
+      float pc = (float)current / totalBytes;
       pc = Mathf.Clamp( pc, 0f, 1f );
   	  btGettingOvl.GetComponent<Image>().fillAmount = pc;
   	  if( !downloaded )

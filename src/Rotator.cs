@@ -9,7 +9,7 @@ public class Rotator : MonoBehaviour {
 	}
 	
 	void Update () {
-	  float _rotate = ((clockwise) ? -1 : 1) * (float) speed * 30f;
+	  float _rotate = ((clockwise) ? -1 : 1) * speed * 30f;
     transform.Rotate(0, 0, _rotate*Time.deltaTime);
 	}
 
