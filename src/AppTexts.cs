@@ -81,11 +81,11 @@ public class AppTexts : MonoBehaviour
 	public void UpdateButtons()
 	{
 		// Buttons match by name suffix, e.g. "btn_en" is highlighted when lang is "en".
-		foreach (GameObject m in buttons)
-			if (m.name.EndsWith("_" + lang))
-				m.GetComponent<Image>().sprite = sprite_selected;
+		foreach (GameObject button in buttons)
+			if (button.name.EndsWith("_" + lang))
+				button.GetComponent<Image>().sprite = sprite_selected;
 			else
-                m.GetComponent<Image>().sprite = sprite_lang;
+                button.GetComponent<Image>().sprite = sprite_lang;
 	}
 
 	/**

@@ -677,12 +677,12 @@ public class PackageManager : MonoBehaviour {
 	}
 
 
-	SimpleJSON.JSONNode ReadDef(string _url){
-	  if( ! File.Exists( _url ) ){
+	SimpleJSON.JSONNode ReadDef(string _path){
+	  if( ! File.Exists( _path ) ){
 	    return null;
     }
 		string text = "{}";
-		using(StreamReader sr = new StreamReader(_url)){
+		using(StreamReader sr = new StreamReader(_path)){
 			
 			text = sr.ReadToEnd();
 		}
