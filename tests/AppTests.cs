@@ -248,10 +248,10 @@ public class BehaviourTests
 			Engine.Frame();
 			seconds += Time.deltaTime;
 		}
-		Assert.Equal(-60 * seconds, spinner.transform.eulerAngles.z, 2);
+		Assert.Equal(-60 * seconds, spinner.transform.eulerAngles.z, 0.01f);
 		rotator.clockwise = false;
 		Engine.Frame();
-		Assert.Equal(60 * (Time.deltaTime - seconds), spinner.transform.eulerAngles.z, 2);
+		Assert.Equal(60 * (Time.deltaTime - seconds), spinner.transform.eulerAngles.z, 0.01f);
 	}
 
 	[Fact]
